@@ -14,7 +14,7 @@ namespace LorviVel
 {
     public class SoftwareActivate
     {
-        private string APIDomain= "https://license-server.example/";
+        private string APIDomain= Environment.GetEnvironmentVariable("APIDomain") ?? "https://license-server.example/";
         private string SN = "";
         private string UUID = "";
         private string CPUID = "";
@@ -67,9 +67,9 @@ namespace LorviVel
             UUID = GetUUID();
             CPUID = GetCPUID();
             GKeyPath = GActivateKeyPath;
-            if (File.Exists(".\\log") && File.Exists(".\\PrivobexLog.txt"))
+            if (File.Exists(".\\log") && File.Exists(PrivobexLog))
             {
-                File.Delete(".\\PrivobexLog.txt");
+                File.Delete(PrivobexLog);
             }
             ProcessGKey(GKeyPath);
         }
@@ -1459,7 +1459,34 @@ namespace LorviVel
 
         public void ErollDeviceIntoOrder()
         {
-
+            String PostString = APIDomain + "EchoS100";
+            var req = (HttpWebRequest)WebRequest.Create(PostString);
+            req.Method = "POST";
+            req.ContentType = "application/x-www-form-urlencoded";
+            NameValueCollection outgoingQueryString = HttpUtility.ParseQueryString(String.Empty);
+            outgoingQueryString.Add("Action", EcodeString("Enroll"));
+            outgoingQueryString.Add("SN", EcodeString(SN));
+            outgoingQueryString.Add("UUID", EcodeString(UUID));
+            outgoingQueryString.Add("CPUID", EcodeString(CPUID));
+            outgoingQueryString.Add("SWName", EcodeString(PrivobexSoftWareName));
+            outgoingQueryString.Add("PrivobexOrderNumber", EcodeString(PrivobexOrderNumber));
+            Byte[] requestData = Encoding.UTF8.GetBytes(outgoingQueryString.ToString());
+            GSALog("[ErollDeviceIntoOrder] Post Data to " + PostString);
+            using (Stream requestStream = req.GetRequestStream())
+            {
+                requestStream.Write(requestData, 0, requestData.Length);
+            }
+            String TargetString = "";
+            using (WebResponse response = req.GetResponse())
+            {
+                using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                {
+                    TargetString = sr.ReadToEnd();
+                    GSALog("[ErollDeviceIntoOrder] => Server Rresponse : ");
+                    GSALog(TargetString.Replace("->", Environment.NewLine));
+                }
+            }
+            PrivobexServerDesc = TargetString;
         }
         public void ProcessGKey(string GKeyPath) 
         {
@@ -1471,7 +1498,7 @@ namespace LorviVel
 
                     try
                     {
-                        PingReply pingReply = pingSender.Send(@"license-server.example");
+                        PingReply pingReply = pingSender.Send(new Uri(APIDomain).Host);
                         if (pingReply.Status == IPStatus.Success)
                         {
 
@@ -1528,7 +1555,7 @@ namespace LorviVel
 
         private void HandlePingFailure(string GKeyPath)
         {
-            Console.WriteLine("Connect to license-server.example Fail");
+            Console.WriteLine("Connect to " + new Uri(APIDomain).Host + " Fail");
             if (File.Exists(GKeyPath))
             {
                 Console.WriteLine("Read Local GKey");
