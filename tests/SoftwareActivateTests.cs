@@ -74,7 +74,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Key_of_another_unit_gives_8_and_an_expired_key_gives_5()
+        public void Key_of_another_unit_gives_8_and_an_expired_key_gives_5_until_activation_deletes_it()
         {
             Environment.SetEnvironmentVariable("APIDomain", StandIn);
             SoftwareActivate activate = new SoftwareActivate("Demo", KeyPath, "SN1");
@@ -83,14 +83,6 @@ namespace Security.Tests
             WriteKey("SN1", DateTime.UtcNow.AddDays(-1));
             Assert.Equal(5, activate.QueryGKeyInfo());
             Assert.Equal("GKey File Expiered", activate.PrivobexActivateDesc);
-        }
-
-        [Fact]
-        public void Activation_deletes_an_expired_key_and_asks_the_server_again()
-        {
-            Environment.SetEnvironmentVariable("APIDomain", StandIn);
-            SoftwareActivate activate = new SoftwareActivate("Demo", KeyPath, "SN1");
-            WriteKey("SN1", DateTime.UtcNow.AddDays(-1));
             Assert.Equal(26, activate.ActivatePrivobexSoftware());
             Assert.False(File.Exists(KeyPath));
         }
