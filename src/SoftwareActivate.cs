@@ -482,7 +482,7 @@ namespace LorviVel
             }
         }
 
-        private int CheckGKeyActivate_withPOCheckGKeyActivate_withPO()
+        private int CheckGKeyActivate_withPO()
         {
             GKeyPath = GActivateKeyPath;
                 return ActivateOnLine_withPO();
